@@ -29,7 +29,7 @@ internal sealed class Host : IDisposable
     Directory.SetCurrentDirectory(_folder);
     Directory.CreateDirectory("BepInEx/config");
     File.WriteAllText(ConfigPath, config);
-    Localization.instance = new Localization();
+    Localization.instance = new Localization { m_words = { ["piece_firepit"] = "Campfire" } };
     ZNet.instance = new ZNet { m_netTime = 1000 };
     EnvMan.instance = new EnvMan();
     Game.instance = new Game();
@@ -58,6 +58,19 @@ internal sealed class Host : IDisposable
     go.AddComponent<ZNetView>();
     go.AddComponent<Piece>().m_name = name;
     return go;
+  }
+
+  // A campfire with flames, so that the cover rays and the weather reach it.
+  public static GameObject Fire(Vector3 at, float fuel)
+  {
+    var fire = Piece("$piece_firepit", at);
+    var fireplace = fire.AddComponent<Fireplace>();
+    fireplace.m_maxFuel = 10f;
+    fireplace.m_coverCheckOffset = 0.5f;
+    fireplace.m_enabledObjectLow = new GameObject("low");
+    fireplace.m_enabledObjectHigh = new GameObject("high");
+    fire.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, fuel);
+    return fire;
   }
 
   // A point of a piece, such as its roof check point, at an offset from it.
