@@ -405,10 +405,11 @@ namespace UnityEngine
       fontSize = other.fontSize;
     }
 
-    // Every character half the font size wide, every line 1.25 times as high; rich-text tags take no room.
+    // Every character half the font size wide, every line 1.25 times as high; the rich-text tags
+    // take no room, while a '<' that starts no tag is text.
     public Vector2 CalcSize(GUIContent content)
     {
-      var lines = (richText ? Regex.Replace(content.text, "<[^>]*>", "") : content.text).Split('\n');
+      var lines = (richText ? Regex.Replace(content.text, "</?(b|i|color|size)(=[^>]*)?>", "") : content.text).Split('\n');
       return new Vector2(lines.Max(l => l.Length) * fontSize * 0.5f, lines.Length * fontSize * 1.25f);
     }
   }

@@ -6,6 +6,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -46,6 +47,9 @@ internal sealed class Host : IDisposable
   // Every label box of the last frame, one after the other.
   public string Label => string.Join("\n", GUI.Boxes.Select(b => b.Text));
 
+  // The label as the player reads it, without the rich-text tags.
+  public string Text => Regex.Replace(Label, "</?(b|color)(=[^>]*)?>", "");
+
   public LineRenderer[] Lines => Object.FindObjectsOfType<LineRenderer>();
 
   public int Green => Lines.Count(l => l.startColor.g > l.startColor.r);
@@ -69,9 +73,32 @@ internal sealed class Host : IDisposable
     fireplace.m_coverCheckOffset = 0.5f;
     fireplace.m_enabledObjectLow = new GameObject("low");
     fireplace.m_enabledObjectHigh = new GameObject("high");
-    fire.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, fuel);
+    Zdo(fire).Set(ZDOVars.s_fuel, fuel);
     return fire;
   }
+
+  // Terrain of one biome under the whole scene.
+  public static Heightmap Ground(Heightmap.Biome biome, float height = 0f)
+  {
+    var ground = new GameObject("terrain").AddComponent<Heightmap>();
+    ground.transform.position = new Vector3(0f, height, 0f);
+    ground.m_width = 2000f;
+    ground.m_biome = biome;
+    return ground;
+  }
+
+  public static EffectArea Area(Vector3 at, EffectArea.Type type)
+  {
+    var area = new GameObject("area").AddComponent<EffectArea>();
+    area.transform.position = at;
+    area.m_type = type;
+    return area;
+  }
+
+  public static ZDO Zdo(GameObject piece) => piece.GetComponent<ZNetView>().GetZDO();
+
+  // The one report that the piece gives, as Checks builds it.
+  public static Checks.Report Report(GameObject piece) => Checks.Evaluate(piece.GetComponent<ZNetView>()).Single();
 
   // A point of a piece, such as its roof check point, at an offset from it.
   public static Transform Point(GameObject piece, Vector3 offset)

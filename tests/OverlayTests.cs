@@ -20,8 +20,8 @@ public class OverlayTests
     var mill = Host.Piece("mill", Origin);
     var fermenter = mill.AddComponent<Fermenter>();
     fermenter.m_roofCheckPoint = Host.Point(mill, Vector3.up);
-    mill.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_content, 1);
-    mill.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_startTime, ZNet.instance.GetTime().Ticks);
+    Host.Zdo(mill).Set(ZDOVars.s_content, 1);
+    Host.Zdo(mill).Set(ZDOVars.s_startTime, ZNet.instance.GetTime().Ticks);
     var windmill = mill.AddComponent<Windmill>();
     windmill.m_propeller = fermenter.m_roofCheckPoint;
     windmill.m_minWindSpeed = 0.5f;
@@ -96,7 +96,7 @@ public class OverlayTests
     host.Frame(3f);
     Assert.Equal(messages, host.Hud.m_messages.Count);
 
-    fire.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 0f);
+    Host.Zdo(fire).Set(ZDOVars.s_fuel, 0f);
     EnvMan.instance.m_windIntensity = 0.4f;
     host.Frame(3f);
     Assert.Equal(new[]
@@ -137,7 +137,7 @@ public class OverlayTests
     host.Frame(1f);
     Assert.Empty(host.Lines);
     Assert.Empty(GUI.Boxes);
-    fire.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 0f);
+    Host.Zdo(fire).Set(ZDOVars.s_fuel, 0f);
     host.Frame(3f);
     Assert.StartsWith("Campfire: out", host.LastMessage);
   }
@@ -162,7 +162,7 @@ public class OverlayTests
     host.Frame();
     Assert.Empty(host.Lines);
     Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
-    fire.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 0f);
+    Host.Zdo(fire).Set(ZDOVars.s_fuel, 0f);
     host.Frame(3f);
     Assert.Equal("Campfire: watching (OK)", host.LastMessage);
   }
