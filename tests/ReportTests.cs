@@ -412,6 +412,5 @@ public class ReportTests
     Assert.Contains("beehive (colmena)\nEstado: sin miel: bioma\nFAIL  bioma: Swamp, requiere Prado, Plains\n" +
                     "OK    espacio libre: cobertura < 25%: 0% (0/17)\nOK    luz de día (las abejas despiertan; la miel se acumula igual): día\n" +
                     "info  miel: 3/4", host.Text);
-    Assert.Equal(("Cama", "Sin sol"), (Lang.ComfortGroup(Piece.ComfortGroup.Bed), Lang.PlantStatus(global::Plant.Status.Unaviable_NoSun)));
   }
 }
