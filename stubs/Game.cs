@@ -298,11 +298,11 @@ public class Fireplace : MonoBehaviour
 public class SmokeSpawner : MonoBehaviour
 {
   private static readonly Collider[] s_hits = new Collider[1];
+  private static readonly int s_stopMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece");
 
   public float m_testRadius = 0.5f;
 
-  public bool IsBlocked() =>
-    Physics.OverlapSphereNonAlloc(transform.position, m_testRadius, s_hits, LayerMask.GetMask("Default", "static_solid", "Default_small", "piece")) > 0;
+  public bool IsBlocked() => Physics.OverlapSphereNonAlloc(transform.position, m_testRadius, s_hits, s_stopMask) > 0;
 }
 
 public class Smelter : MonoBehaviour
