@@ -574,12 +574,12 @@ internal static class Checks
     Vector3 check = p + Vector3.up * fp.m_coverCheckOffset;
     // Only fires with both a low and a high flame object get cover rays and weather checks; for
     // the rest r.Rays stays null.
-    bool hasSmoke = fp.m_enabledObjectLow != null && fp.m_enabledObjectHigh != null;
+    bool hasFlameLevels = fp.m_enabledObjectLow != null && fp.m_enabledObjectHigh != null;
     Report r = new()
     {
       Kind = Lang.T("fire", "fuego"),
       LabelPoint = check,
-      Rays = hasSmoke ? Cast(check, 0.5f, true) : null,
+      Rays = hasFlameLevels ? Cast(check, 0.5f, true) : null,
     };
 
     // A missing state value defaults to 1, so a fire that never stored one counts as switched on.
@@ -600,13 +600,13 @@ internal static class Checks
     if (!fp.m_disableCoverCheck)
     {
       // Terrain counts as burying the fire only when the height lookup succeeds and the ground is
-      // above the fire's base plus m_checkTerrainOffset. notBuried holds true in exactly that
+      // above the fire's base plus m_checkTerrainOffset. buried holds true in exactly that
       // case, and the check passes when it is false.
-      bool notBuried = Heightmap.GetHeight(p, out float y) && y > p.y + fp.m_checkTerrainOffset;
-      r.Check(Lang.T("not buried in terrain", "no enterrado en el terreno"), !notBuried, notBuried ? Lang.T("terrain ", "terreno ") + N(y - p.y) + Lang.T(" m above", " m por encima") : Lang.T("clear", "libre"));
+      bool buried = Heightmap.GetHeight(p, out float y) && y > p.y + fp.m_checkTerrainOffset;
+      r.Check(Lang.T("not buried in terrain", "no enterrado en el terreno"), !buried, buried ? Lang.T("terrain ", "terreno ") + N(y - p.y) + Lang.T(" m above", " m por encima") : Lang.T("clear", "libre"));
       // The segment drawn for this 0.5 m upward ray is good when nothing solid is hit.
-      bool blocked = Physics.Raycast(check, Vector3.up, out RaycastHit cone, 0.5f, _fireSolidMask);
-      r.Check(Lang.T("nothing solid 0.5 m above", "nada sólido 0.5 m arriba"), !blocked, blocked ? What(cone.collider) : Lang.T("clear", "libre"));
+      bool blocked = Physics.Raycast(check, Vector3.up, out RaycastHit above, 0.5f, _fireSolidMask);
+      r.Check(Lang.T("nothing solid 0.5 m above", "nada sólido 0.5 m arriba"), !blocked, blocked ? What(above.collider) : Lang.T("clear", "libre"));
       r.Segments.Add((check, check + Vector3.up * 0.5f, !blocked));
       if (fp.m_smokeSpawner != null)
       {
@@ -617,16 +617,16 @@ internal static class Checks
 
     if (FireCheckWaterLevel(fp))
     {
-      WaterVolume _ = null;
+      WaterVolume volume = null;
       // Water is tested at the enabled flame object when there is one, else at the fire's base.
-      bool underwater = Floating.IsUnderWater(fp.m_enabledObject ? fp.m_enabledObject.transform.position : p, ref _);
+      bool underwater = Floating.IsUnderWater(fp.m_enabledObject ? fp.m_enabledObject.transform.position : p, ref volume);
       r.Check(Lang.T("not under water", "no está bajo el agua"), !underwater, underwater ? Lang.T("under water", "bajo el agua") : Lang.T("dry", "seco"));
     }
 
     // Weather is only checked for fires with a low and a high flame
     string why = r.FirstFail();
     string weather = null;
-    if (hasSmoke)
+    if (hasFlameLevels)
     {
       EnvMan env = EnvMan.instance;
       float wind = env != null ? env.GetWindIntensity() : 0f;
