@@ -301,28 +301,28 @@ internal static class Checks
       CoverText(r.Rays));
 
     string content;
-    string left;
+    string progress;
     // A content count of 0 means nothing is inside. Otherwise the start time, stored as DateTime
     // ticks, gives the elapsed seconds.
     if (zdo.GetInt(ZDOVars.s_content, 0) == 0)
     {
-      content = left = "empty";
+      content = progress = "empty";
     }
     else
     {
       long t = zdo.GetLong(ZDOVars.s_startTime, 0L);
       // A start time of 0 gives -1 s, which reads as fermenting at 0%. Example: a 2400 s duration
       // with 600 s elapsed shows "25% of 40 min".
-      double through = t == 0 ? -1.0 : (ZNet.instance.GetTime() - new DateTime(t)).TotalSeconds;
-      content = through > fer.m_fermentationDuration ? "ready" : "fermenting";
-      left = content == "ready" ? "ready"
-        : Percent(Mathf.Clamp01((float)(through / fer.m_fermentationDuration))) + Lang.T(" of ", " de ") +
+      double elapsed = t == 0 ? -1.0 : (ZNet.instance.GetTime() - new DateTime(t)).TotalSeconds;
+      content = elapsed > fer.m_fermentationDuration ? "ready" : "fermenting";
+      progress = content == "ready" ? "ready"
+        : Percent(Mathf.Clamp01((float)(elapsed / fer.m_fermentationDuration))) + Lang.T(" of ", " de ") +
           Mathf.RoundToInt(fer.m_fermentationDuration / 60f) + " min";
     }
-    // content and left use fixed English tokens for the comparisons; the shown value is translated
-    // here, and content itself goes into the Key.
-    r.Info(Lang.T("fermentation", "fermentación"), left == "empty" ? Lang.T("empty", "vacío") :
-      left == "ready" ? Lang.T("ready", "listo") : left, content);
+    // content and progress use fixed English tokens for the comparisons; the shown value is
+    // translated here, and content itself goes into the Key.
+    r.Info(Lang.T("fermentation", "fermentación"), progress == "empty" ? Lang.T("empty", "vacío") :
+      progress == "ready" ? Lang.T("ready", "listo") : progress, content);
 
     r.Ok = roof && cover;
     // Only a fermenting barrel is affected by failed cover, so an empty or ready one shows its
@@ -690,10 +690,10 @@ internal static class Checks
       r.Segments.Add((p, p + Vector3.up * 2f, roof));
     }
 
-    bool smoke = sm.m_smokeSpawner != null && sm.m_smokeSpawner.IsBlocked();
+    bool stuck = sm.m_smokeSpawner != null && sm.m_smokeSpawner.IsBlocked();
     if (sm.m_smokeSpawner != null)
     {
-      r.Check(Lang.T("smoke can escape", "el humo puede salir"), !smoke, smoke ? Lang.T("blocked", "bloqueado") : Lang.T("yes", "sí"));
+      r.Check(Lang.T("smoke can escape", "el humo puede salir"), !stuck, stuck ? Lang.T("blocked", "bloqueado") : Lang.T("yes", "sí"));
     }
     if (sm.m_windmill != null)
     {
@@ -721,15 +721,15 @@ internal static class Checks
 
     EnvMan env = EnvMan.instance;
     float wind = env != null ? env.GetWindIntensity() : 0f;
-    // sense comes from Utils.LerpStep between m_minWindSpeed and 1 on the current wind; the check
-    // passes while it is above 0.
-    float sense = Utils.LerpStep(mill.m_minWindSpeed, 1f, wind);
-    r.Check(Lang.T("wind above ", "viento sobre ") + N(mill.m_minWindSpeed), sense > 0f, Lang.T("wind ", "viento ") + N(wind) + " -> " + Percent(sense));
+    // windFactor comes from Utils.LerpStep between m_minWindSpeed and 1 on the current wind; the
+    // check passes while it is above 0.
+    float windFactor = Utils.LerpStep(mill.m_minWindSpeed, 1f, wind);
+    r.Check(Lang.T("wind above ", "viento sobre ") + N(mill.m_minWindSpeed), windFactor > 0f, Lang.T("wind ", "viento ") + N(wind) + " -> " + Percent(windFactor));
     r.Check(Lang.T("propeller not fully covered", "hélice no cubierta del todo"), r.Rays.Cover < 1f, CoverText(r.Rays) + " -> " + Percent(1f - r.Rays.Cover));
 
-    // Power is the open fraction times sense. Example: 5 of 17 rays blocked (29% cover) with sense
-    // 0.5 gives 0.71 × 0.5 ≈ 35%.
-    float power = (1f - r.Rays.Cover) * sense;
+    // Power is the open fraction times windFactor. Example: 5 of 17 rays blocked (29% cover) with
+    // windFactor 0.5 gives 0.71 × 0.5 ≈ 35%.
+    float power = (1f - r.Rays.Cover) * windFactor;
     r.Info(Lang.T("power", "potencia"), Percent(power));
 
     // Power is above 0 only when both checks passed, so a stopped mill always has a failure to
