@@ -488,7 +488,7 @@ internal static class Checks
     var rows = new Dictionary<(int, string, string), (int N, float Near)>();
     // Adds one piece to its row, or raises the count and keeps the smaller distance when the row
     // already exists.
-    static void Add(int order, string name, string status, float d, ref Dictionary<(int, string, string), (int N, float Near)> rows)
+    static void Add(int order, string name, string status, float d, Dictionary<(int, string, string), (int N, float Near)> rows)
     {
       var key = (order, name, status);
       rows[key] = rows.TryGetValue(key, out var v) ? (v.N + 1, Mathf.Min(v.Near, d)) : (1, d);
@@ -519,15 +519,15 @@ internal static class Checks
         // A piece with the representative's name reads as a duplicate; a different piece in the
         // same group reads as covered by it. Example: three same-named pieces at 3, 5 and 8 m give
         // one counting row at 3 m and one duplicate row x2 at 5 m.
-        Add(1, name, t.m_name == representative.m_name ? Lang.T("duplicate, counts once", "repetida, cuenta una vez") : Lang.T("covered by ", "cubierta por ") + Label(representative), dist, ref rows);
+        Add(1, name, t.m_name == representative.m_name ? Lang.T("duplicate, counts once", "repetida, cuenta una vez") : Lang.T("covered by ", "cubierta por ") + Label(representative), dist, rows);
       }
       else if (t.GetComfort() == 0)
       {
-        Add(2, name, Lang.T("off: gives 0 until lit or active", "apagada: da 0 hasta encenderse o activarse"), dist, ref rows);
+        Add(2, name, Lang.T("off: gives 0 until lit or active", "apagada: da 0 hasta encenderse o activarse"), dist, rows);
       }
       else
       {
-        Add(0, "+" + t.GetComfort() + " " + name, shelter ? Lang.T("counts", "cuenta") : Lang.T("would count with shelter", "contaría con refugio"), dist, ref rows);
+        Add(0, "+" + t.GetComfort() + " " + name, shelter ? Lang.T("counts", "cuenta") : Lang.T("would count with shelter", "contaría con refugio"), dist, rows);
       }
     }
     foreach (Piece t in ComfortPieces)
@@ -537,7 +537,7 @@ internal static class Checks
       r.Segments.Add((p, t.transform.position, false));
       // Out-of-range rows show the m_comfort field and how far past 10 m the piece is; a piece at
       // 12.5 m gives 2.5 m.
-      Add(3, "+" + t.m_comfort + " " + Label(t), Lang.T("out of range by ", "fuera de alcance por ") + N(dist - ComfortRadius) + " m", dist, ref rows);
+      Add(3, "+" + t.m_comfort + " " + Label(t), Lang.T("out of range by ", "fuera de alcance por ") + N(dist - ComfortRadius) + " m", dist, rows);
     }
 
     var sorted = new List<KeyValuePair<(int, string, string), (int N, float Near)>>(rows);
@@ -973,11 +973,11 @@ internal static class Checks
     // 0.3 m start the ray at 2.01 m.
     if (from.y < best.bounds.min.y)
     {
-      from.y += best.bounds.min.y - from.y + 0.01f;
+      from.y = best.bounds.min.y + 0.01f;
     }
     if (from.y > best.bounds.max.y)
     {
-      from.y += best.bounds.max.y - from.y - 0.01f;
+      from.y = best.bounds.max.y - 0.01f;
     }
     Vector3 target = best.ClosestPoint(from);
     // The 50 m ray passes if it hits any piece collider without an attached rigidbody, which need
