@@ -221,14 +221,14 @@ internal class CoverOverlay : MonoBehaviour
     for (var i = 0; i < now.Conds.Count && i < before.Conds.Count; i++)
     {
       var old = before.Conds[i];
-      var conditioned = now.Conds[i];
-      if (conditioned.Ok == old.Ok && conditioned.Key == old.Key) continue;
+      var current = now.Conds[i];
+      if (current.Ok == old.Ok && current.Key == old.Key) continue;
 
       // A pass becomes "ok", a failure "FAILING", and an info condition whose Key changed "now";
       // for example "; N FAILING (v)".
-      sb.Append("; ").Append(conditioned.Name).Append(' ')
-        .Append(conditioned.Ok != null ? conditioned.Ok.Value ? "ok" : Lang.T("FAILING", "FALLA") : Lang.T("now", "ahora"));
-      if (!string.IsNullOrEmpty(conditioned.Value)) sb.Append(" (").Append(conditioned.Value).Append(')');
+      sb.Append("; ").Append(current.Name).Append(' ')
+        .Append(current.Ok != null ? current.Ok.Value ? "ok" : Lang.T("FAILING", "FALLA") : Lang.T("now", "ahora"));
+      if (!string.IsNullOrEmpty(current.Value)) sb.Append(" (").Append(current.Value).Append(')');
     }
 
     return sb.ToString();
@@ -294,11 +294,10 @@ internal class CoverOverlay : MonoBehaviour
   {
     // 32 points give an angle step of 2π/32 ≈ 0.196 rad, and the loop flag joins the last point
     // back to the first.
-    const int points = RingSegments;
-    var line = LineAt(index, true, points);
-    for (var i = 0; i < points; i++)
+    var line = LineAt(index, true, RingSegments);
+    for (var i = 0; i < RingSegments; i++)
     {
-      var angle = i * Mathf.PI * 2f / points;
+      var angle = i * Mathf.PI * 2f / RingSegments;
       line.SetPosition(i, center + new Vector3(Mathf.Cos(angle) * radius, 0.05f, Mathf.Sin(angle) * radius));
     }
 
